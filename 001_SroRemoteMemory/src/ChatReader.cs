@@ -85,13 +85,13 @@ public static class ChatReader
         var panels = new List<List<ChatLine>>();
         // Covers the node up to the end of the later uint32 field, by default 0x28 + 4 = 0x2C
         // bytes.
-        Span<byte> node = stackalloc byte[Math.Max(d.NodeColor, d.NodeIndex) + 4];
+        var node = new byte[Math.Max(d.NodeColor, d.NodeIndex) + 4];
         foreach (var tab in tabs)
         {
             var lines = new List<ChatLine>();
             if (r.TryReadPointer(tab + (ulong)d.ListHead, out var head) && head != 0)
             {
-                Span<byte> szb = stackalloc byte[4];
+                var szb = new byte[4];
                 if (r.TryRead(tab + (ulong)d.ListSize, szb) &&
                     BitConverter.ToInt32(szb) is var sz and > 0 && sz <= d.MaxLines &&
                     r.TryReadPointer(head, out var cur))
@@ -103,10 +103,10 @@ public static class ChatReader
                     {
                         if (!r.TryRead(cur, node)) break;
                         var text = ValueCodec.ReadMsvcWString(r, cur + (ulong)d.NodeText, 1000);
-                        uint idx = BitConverter.ToUInt32(node[d.NodeIndex..]);
-                        uint col = BitConverter.ToUInt32(node[d.NodeColor..]);
+                        uint idx = BitConverter.ToUInt32(node, d.NodeIndex);
+                        uint col = BitConverter.ToUInt32(node, d.NodeColor);
                         if (text is not null) lines.Add(new(idx, col, text));
-                        cur = BitConverter.ToUInt32(node[..4]);   // node->next
+                        cur = BitConverter.ToUInt32(node, 0);   // node->next
                     }
                     // A tab with an unreadable head or size adds no panel at all.
                     panels.Add(lines);

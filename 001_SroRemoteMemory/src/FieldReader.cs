@@ -1,6 +1,6 @@
 namespace SroRemote.Memory;
 
-public enum FieldStatus { NotConfigured, Ok, ReadFailed, Disabled }
+public enum FieldStatus { NotConfigured, Ok, ReadFailed }
 
 public sealed record FieldReading(
     string Name,

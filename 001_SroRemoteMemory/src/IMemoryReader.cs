@@ -17,11 +17,3 @@ public interface IMemoryReader
 
     IReadOnlyList<ModuleInfo> GetModules();
 }
-
-public enum FieldStatus
-{
-    NotConfigured,
-    Ok,
-    ResolveFailed,
-    ReadFailed,
-}

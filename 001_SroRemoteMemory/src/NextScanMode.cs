@@ -3,4 +3,4 @@ using System.Buffers;
 
 namespace SroRemote.Memory;
 
-public enum NextScanMode { Exact, Changed, Unchanged, Increased, Decreased }
+public enum NextScanMode { Equal, Changed, Unchanged, Increased, Decreased }

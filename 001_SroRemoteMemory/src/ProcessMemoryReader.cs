@@ -106,8 +106,8 @@ public sealed class ProcessMemoryReader : IMemoryReader, IDisposable
         return ReadProcessMemory(_handle, Ptr(address), buffer, buffer.Length, out nint read) && read == buffer.Length;
     }
 
-    private static nint Ptr(ulong a) => nint.Size == 4 ? (nint)(uint)a : (nint)a;
-    private static ulong U(nint p) => nint.Size == 4 ? (uint)p.ToInt32() : (ulong)p.ToInt64();
+    private static nint Ptr(ulong a) => IntPtr.Size == 4 ? (nint)(uint)a : (nint)a;
+    private static ulong U(nint p) => IntPtr.Size == 4 ? (uint)((IntPtr)p).ToInt32() : (ulong)((IntPtr)p).ToInt64();
 
     public IReadOnlyList<MemoryRegion> GetReadableRegions()
     {
@@ -157,7 +157,7 @@ public sealed class ProcessMemoryReader : IMemoryReader, IDisposable
         // list right after entering the world — retry in that short window.
         for (int attempt = 0; attempt < 3; attempt++)
         {
-            if (EnumProcessModulesEx(_handle, hMods, (uint)(hMods.Length * nint.Size), out needed, LIST_MODULES_ALL))
+            if (EnumProcessModulesEx(_handle, hMods, (uint)(hMods.Length * IntPtr.Size), out needed, LIST_MODULES_ALL))
             { err = 0; break; }
             err = Marshal.GetLastWin32Error();
             if (err != 299) break;
@@ -168,7 +168,7 @@ public sealed class ProcessMemoryReader : IMemoryReader, IDisposable
                 $"{(err switch { 5 => "oyun yönetici olarak çalışıyorsa SroRemote Companion'ı da yönetici olarak başlat", 6 => "oyun kapanmış, karakteri yeniden seç", 299 => "oyun hâlâ açılıyor olabilir - karakterle oyuna tam girip tekrar seç", _ => "oyun okunamadı, karakterle tam giriş yapıp tekrar seç" })} (modüller okunamadı, hata {err})");
 
         // needed is in bytes, so dividing by the handle size gives the number of modules.
-        int count = Math.Min(hMods.Length, (int)(needed / (uint)nint.Size));
+        int count = Math.Min(hMods.Length, (int)(needed / (uint)IntPtr.Size));
         var list = new List<ModuleInfo>(count);
         var name = new StringBuilder(260);
 
