@@ -23,6 +23,10 @@ public sealed class AssetStore : IDisposable
     /// <summary>Skill catalogue for the buff bar (durations, icons).</summary>
     public GameTables Tables { get; } = new();
     public string? MediaPath { get; }
+    /// <summary>The client folder this store was opened for (Open), or null.</summary>
+    public string? ClientRoot { get; private set; }
+    /// <summary>The item catalogue a text-data import works on (ToolPorts.ApplyItems).</summary>
+    public ItemCatalog Camp => Items;
     public bool MediaOk => _media != null;
     public string? MediaError { get; }
 
@@ -77,6 +81,18 @@ public sealed class AssetStore : IDisposable
             Teleports = TeleportPoints.TryLoadCache(Path.Combine(cacheDir, "teleports.json")) ?? new List<TeleportPoint>();
             Tables = GameTables.TryLoadCache(Path.Combine(cacheDir, "tables.json")) ?? new GameTables();
         }
+    }
+
+    /// <summary>The store for a client folder: its Media.pk2, with the cache in the data folder
+    /// (SRO_DATA or LocalApplicationData\SroRemote) under assets\&lt;folder hash&gt;.</summary>
+    public static AssetStore Open(string? clientDir)
+    {
+        string data = Environment.GetEnvironmentVariable("SRO_DATA") is { Length: > 0 } d ? d
+            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SroRemote");
+        // One cache per folder: the hash of the full path, lower-cased, names it.
+        string key = clientDir is null ? "none" : Convert.ToHexString(System.Security.Cryptography.SHA256.Create()
+            .ComputeHash(System.Text.Encoding.UTF8.GetBytes(Path.GetFullPath(clientDir).ToLowerInvariant())))[..16];
+        return new AssetStore(MediaIn(clientDir), Path.Combine(data, "assets", key)) { ClientRoot = clientDir };
     }
 
     /// <summary>Textures are served only from inside the client's data folders, as .ddj —

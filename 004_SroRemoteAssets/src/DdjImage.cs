@@ -82,7 +82,7 @@ public static class DdjImage
     private static byte Channel(uint v, uint mask)
     {
         if (mask == 0) return 0;
-        int shift = System.Numerics.BitOperations.TrailingZeroCount(mask);
+        int shift = BitOperations.TrailingZeroCount(mask);
         uint m = mask >> shift;
         uint x = (v & mask) >> shift;
         // Scales a field to 0..255 with rounding. For mask 0xF800, shift is 11 and m is 31, so

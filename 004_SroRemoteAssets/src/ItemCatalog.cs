@@ -19,6 +19,13 @@ public sealed class ItemCatalog
 
     public MagicOptionInfo? GetOption(int id) => _options.GetValueOrDefault(id);
 
+    /// <summary>A magic option's name (its code), or "" when the option is unknown.</summary>
+    public string OptName(long id) => GetOption((int)id)?.Code ?? "";
+
+    /// <summary>A magic option's readable value (see OptionText); the bare number when the option
+    /// is unknown.</summary>
+    public string OptValue(long id, long value) => GetOption((int)id) is { } o ? OptionText(o.Code, value) : value.ToString();
+
     private static readonly JsonSerializerOptions JsonOpts = new() { WriteIndented = false };
 
     /// <summary>`MATTR_*` code + roll value → readable label; `DEC_*` codes negate the
