@@ -27,6 +27,15 @@ public sealed class FakeMemory : IMemoryReader
     public void I32(ulong at, int v) => Write(at, BitConverter.GetBytes(v));
     public void F32(ulong at, float v) => Write(at, BitConverter.GetBytes(v));
 
+    /// <summary>A 32-bit MSVC std::wstring header at <paramref name="at"/>; text of 8+ chars goes to <paramref name="heap"/>.</summary>
+    public void WString(ulong at, string s, ulong heap = 0)
+    {
+        var text = System.Text.Encoding.Unicode.GetBytes(s);
+        if (s.Length < 8) { Write(at, text); U32(at + 20, 7); }
+        else { Write(heap, text); U32(at, (uint)heap); U32(at + 20, (uint)s.Length | 15); }
+        U32(at + 16, (uint)s.Length);
+    }
+
     private (byte[], int)? Find(ulong at, int len)
     {
         foreach (var (b, bytes, _) in _regions)
